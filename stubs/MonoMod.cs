@@ -39,6 +39,7 @@ namespace MonoMod.RuntimeDetour.HookGen
     {
         private static readonly Harmony harmony = new("MonoMod.RuntimeDetour.HookGen");
         private static readonly Dictionary<MethodBase, List<Delegate>> hooksByMethod = new();
+        private static readonly Dictionary<(MethodBase, int, Type), Delegate> origsByLevel = new();
         [ThreadStatic] private static MethodBase originalToRun;
 
         public static void Add(MethodBase method, Delegate hook)
@@ -81,13 +82,18 @@ namespace MonoMod.RuntimeDetour.HookGen
             }
             Delegate hook = hooksByMethod[method][level];
             Type origType = hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
-            ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
-            Delegate orig = Expression.Lambda(origType, Expression.Call(
-                typeof(HookEndpointManager).GetMethod(nameof(Invoke), BindingFlags.NonPublic | BindingFlags.Static),
-                Expression.Constant(method, typeof(MethodBase)),
-                Expression.Constant(level - 1),
-                Expression.Convert(parameters[0], typeof(object)),
-                Expression.NewArrayInit(typeof(object), parameters.Skip(1).Select(parameter => Expression.Convert(parameter, typeof(object))))), parameters).Compile();
+            // orig runs whatever hook is beneath this level when it is called, so one compiled
+            // orig serves each method, level and delegate type.
+            if (!origsByLevel.TryGetValue((method, level, origType), out Delegate orig))
+            {
+                ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
+                origsByLevel[(method, level, origType)] = orig = Expression.Lambda(origType, Expression.Call(
+                    typeof(HookEndpointManager).GetMethod(nameof(Invoke), BindingFlags.NonPublic | BindingFlags.Static),
+                    Expression.Constant(method, typeof(MethodBase)),
+                    Expression.Constant(level - 1),
+                    Expression.Convert(parameters[0], typeof(object)),
+                    Expression.NewArrayInit(typeof(object), parameters.Skip(1).Select(parameter => Expression.Convert(parameter, typeof(object))))), parameters).Compile();
+            }
             try
             {
                 hook.DynamicInvoke(new object[] { orig, self }.Concat(args).ToArray());
