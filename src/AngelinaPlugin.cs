@@ -343,7 +343,7 @@ namespace Angelina
                 }
 
                 // Set target Renderer's Material and ShadowCastingMode
-                Renderer[] targetRendererInfos = modelObject.GetComponentsInChildren<Renderer>(true);
+                Renderer[] targetRenderers = modelObject.GetComponentsInChildren<Renderer>(true);
 
                 // Created while the Awake hook is attached, so Awake does not run on this
                 // instance.
@@ -393,56 +393,56 @@ namespace Angelina
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/AngelinaMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = targetRendererInfos[7]
+                            renderer = targetRenderers[7]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[0]
+                            renderer = targetRenderers[0]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[1]
+                            renderer = targetRenderers[1]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[2]
+                            renderer = targetRenderers[2]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[3]
+                            renderer = targetRenderers[3]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[4]
+                            renderer = targetRenderers[4]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[5]
+                            renderer = targetRenderers[5]
                         },
                         new CharacterModel.RendererInfo
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Materials/TransparentMat.mat"),
                             defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             ignoreOverlays = true,
-                            renderer = targetRendererInfos[6]
+                            renderer = targetRenderers[6]
                         },
                     };
                 });
@@ -457,7 +457,7 @@ namespace Angelina
                             // This targets the same renderer, index 7, as the main material entry
                             // above. Keep the two indices in step.
                             mesh = assetBundle.LoadAsset<Mesh>("Assets\\SkinMods\\Angelina\\Meshes\\aglina_mage.mesh"),
-                            renderer = targetRendererInfos[7]
+                            renderer = targetRenderers[7]
                         },
                     };
                 });
