@@ -81,13 +81,13 @@ namespace MonoMod.RuntimeDetour.HookGen
                 return;
             }
             Delegate hook = hooksByMethod[method][level];
-            Type origType = hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
             // orig runs whatever hook is beneath this level when it is called, so one compiled
-            // orig serves each method, level and delegate type.
-            if (!origsByLevel.TryGetValue((method, level, origType), out Delegate orig))
+            // orig serves each method, level and hook delegate type.
+            if (!origsByLevel.TryGetValue((method, level, hook.GetType()), out Delegate orig))
             {
+                Type origType = hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
                 ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
-                origsByLevel[(method, level, origType)] = orig = Expression.Lambda(origType, Expression.Call(
+                origsByLevel[(method, level, hook.GetType())] = orig = Expression.Lambda(origType, Expression.Call(
                     typeof(HookEndpointManager).GetMethod(nameof(Invoke), BindingFlags.NonPublic | BindingFlags.Static),
                     Expression.Constant(method, typeof(MethodBase)),
                     Expression.Constant(level - 1),
