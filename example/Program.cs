@@ -15,7 +15,8 @@ BodyCatalog.availability.MakeAvailable();
 GameObject model = mageBody.GetComponent<ModelLocator>().modelTransform.gameObject;
 SkinDef[] skins = model.GetComponent<ModelSkinController>().skins;
 Console.WriteLine($"MageBody's skins: {string.Join(", ", skins.Select(skin => skin.name))}");
-Console.WriteLine($"BodyCatalog.skins[{(int)BodyCatalog.FindBodyIndex(mageBody)}]: {string.Join(", ", BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(mageBody)].Select(skin => skin.name))}");
+int mageBodyIndex = (int)BodyCatalog.FindBodyIndex(mageBody);
+Console.WriteLine($"BodyCatalog.skins[{mageBodyIndex}]: {string.Join(", ", BodyCatalog.skins[mageBodyIndex].Select(skin => skin.name))}");
 SkinDef skinDef = skins[^1];
 Console.WriteLine($"{skinDef.name}: nameToken {skinDef.nameToken}, icon {skinDef.icon?.name}, rootObject {skinDef.rootObject.name}");
 foreach (CharacterModel.RendererInfo info in skinDef.rendererInfos)
